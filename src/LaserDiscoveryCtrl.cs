@@ -461,7 +461,7 @@ namespace BelneDex
                                 }
                                 else
                                 {
-                                    string connstat = syncDomas.sdn[i].ConnectionStatus == 1 ? CONNECTION_STATUS.SPK_LIB_OFFERED.ToString().ToLower() : CONNECTION_STATUS.SPK_LIB_BUSY.ToString().ToLower();
+                                    string connstat = syncDomas.sdn[i].ConnectionStatus == 1 ? EvrariaLaserLANConnectionStatus.AVAILABLE.ToString().ToLower() : EvrariaLaserLANConnectionStatus.BUSY.ToString().ToLower();
                                     // Check if status has changed
                                     if (theDataRow["Status"].ToString().ToLower() != connstat)
                                     {
