@@ -79,6 +79,7 @@ namespace BelneDex.Tests
         {
             using (ControlHost host = new ControlHost("L-1", "L-2 busy"))
             {
+                byte[] available = (byte[])host.Row("L-1")["StatusImage"];
                 host.Click("L-1", "LockButton");
                 EvrariaScannerLockedEventArgs locked = Assert.IsType<EvrariaScannerLockedEventArgs>(host.Events.Single());
                 Assert.Equal("L-1", locked.ScannerName);
@@ -88,6 +89,7 @@ namespace BelneDex.Tests
                 host.WaitForRefresh();
                 byte[] image = (byte[])host.Row("L-1")["StatusImage"];
                 Assert.NotEmpty(image);
+                Assert.NotEqual(available, image);
                 Assert.NotEqual((byte[])host.Row("L-2")["StatusImage"], image);
 
                 host.Click("L-2", "LockButton");
