@@ -396,8 +396,8 @@ namespace BelneDex
             {
                 TaskInfo ti = (TaskInfo)state;
 
-                // unregister the WaitHandle
-                if (!timedOut && ti.handle != null)
+                // unregister the WaitHandle when stopped, or once the control is disposed
+                if ((!timedOut || this.IsDisposed) && ti.handle != null)
                     ti.handle.Unregister(null);
 
                 if (timedOut)

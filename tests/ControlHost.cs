@@ -53,6 +53,14 @@ namespace BelneDex.Tests
             get { return this.Grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Name"].Value).ToArray(); }
         }
 
+        /// <summary>
+        /// Wait callbacks the control has had, its form disposed or not.
+        /// </summary>
+        public int Callbacks
+        {
+            get { return this.ctrl.Callbacks; }
+        }
+
         public void WriteLan(params string[] lan)
         {
             File.WriteAllLines(this.LanFile, lan);
@@ -101,10 +109,12 @@ namespace BelneDex.Tests
         private sealed class RefreshCountingCtrl : LaserDiscoveryCtrl
         {
             public int Refreshes;
+            public int Callbacks;
 
             protected override void EvrariaLasersDiscoveryMonitorCallback(object state, bool timedOut)
             {
                 base.EvrariaLasersDiscoveryMonitorCallback(state, timedOut);
+                Interlocked.Increment(ref this.Callbacks);
                 try
                 {
                     if (timedOut)

@@ -2,6 +2,7 @@ namespace BelneDex.Tests
 {
     using System.IO;
     using System.Linq;
+    using System.Threading;
     using ScanPackHelper;
     using Xunit;
 
@@ -12,9 +13,10 @@ namespace BelneDex.Tests
     public class LaserDiscoveryCtrlTests
     {
         [Fact]
-        public void Discovery_ListsTheLanScannersSortedWithStatusAndImage()
+        public void Discovery_ListsTheLanScannersSortedWithStatusAndImage_StopsPollingOnceDisposed()
         {
-            using (ControlHost host = new ControlHost("D-c", "D-a busy", "D-b"))
+            ControlHost host = new ControlHost("D-c", "D-a busy", "D-b");
+            using (host)
             {
                 Assert.Equal(new[] { "D-a", "D-b", "D-c" }, host.Names);
                 Assert.Equal("busy", host.Row("D-a")["Status"]);
@@ -22,6 +24,12 @@ namespace BelneDex.Tests
                 Assert.NotEmpty((byte[])host.Row("D-a")["StatusImage"]);
                 Assert.NotEqual((byte[])host.Row("D-a")["StatusImage"], (byte[])host.Row("D-b")["StatusImage"]);
             }
+
+            // the registration has its last callback within a period of the disposal
+            Thread.Sleep(1500);
+            int callbacks = host.Callbacks;
+            Thread.Sleep(2500);
+            Assert.Equal(callbacks, host.Callbacks);
         }
 
         [Fact]
