@@ -618,8 +618,8 @@ namespace BelneDex
                     Icon ico;
 
                     this.GetEmbeddedResourcePath();
-                    ico = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream(this.GetEmbeddedResourcePath() + key));
-
+                    using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(this.GetEmbeddedResourcePath() + key))
+                    using (ico = new Icon(resource))
                     using (MemoryStream MS = new MemoryStream())
                     {
                         // Aqui convierto la imagen a formato de bytes y la guardo en el MemoryStream
@@ -630,8 +630,8 @@ namespace BelneDex
                 else
                 {
                     Image img;
-                    img = Image.FromStream(Assembly.GetExecutingAssembly().GetManifestResourceStream(this.GetEmbeddedResourcePath() + key));
-
+                    using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(this.GetEmbeddedResourcePath() + key))
+                    using (img = Image.FromStream(resource))
                     using (MemoryStream MS = new MemoryStream())
                     {
                         // Aqui convierto la imagen a formato de bytes y la guardo en el MemoryStream
