@@ -408,7 +408,7 @@ namespace BelneDex
                     {
                         try
                         {
-                            SPK_RC handle;
+                            SPK_RC scanpackRC;
                             ScanPackLib.SyncDomainNamesBag syncDomas = default(ScanPackLib.SyncDomainNamesBag);
                             // 256 is the capacity passed to the library; actual_count receives how
                             // many names were filled, and only those entries are read below.
@@ -416,10 +416,10 @@ namespace BelneDex
                             uint actual_count = 0;
 
                             // get the list of available scanners
-                            handle = (SPK_RC)ScanPackLib.spk_get_sync_domain_names(ref syncDomas, bagSize, ref actual_count);
+                            scanpackRC = (SPK_RC)ScanPackLib.spk_get_sync_domain_names(ref syncDomas, bagSize, ref actual_count);
                             // A failed enumeration leaves every row as it was; nothing is marked
                             // unavailable.
-                            if (handle != SPK_RC.SPK_RC_SUCCESS)
+                            if (scanpackRC != SPK_RC.SPK_RC_SUCCESS)
                                 return;
 
                             for (int i = 0; i < actual_count; i++)
