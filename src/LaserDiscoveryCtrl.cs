@@ -409,14 +409,14 @@ namespace BelneDex
                         try
                         {
                             SPK_RC scanpackRC;
-                            ScanPackLib.SyncDomainNamesBag syncDomas = default(ScanPackLib.SyncDomainNamesBag);
+                            ScanPackLib.SyncDomainNamesBag syncDomains = default(ScanPackLib.SyncDomainNamesBag);
                             // 256 is the capacity passed to the library; actual_count receives how
                             // many names were filled, and only those entries are read below.
                             uint bagSize = 256;
                             uint actual_count = 0;
 
                             // get the list of available scanners
-                            scanpackRC = (SPK_RC)ScanPackLib.spk_get_sync_domain_names(ref syncDomas, bagSize, ref actual_count);
+                            scanpackRC = (SPK_RC)ScanPackLib.spk_get_sync_domain_names(ref syncDomains, bagSize, ref actual_count);
                             // A failed enumeration leaves every row as it was; nothing is marked
                             // unavailable.
                             if (scanpackRC != SPK_RC.SPK_RC_SUCCESS)
@@ -425,30 +425,30 @@ namespace BelneDex
                             for (int i = 0; i < actual_count; i++)
                             {
                                 // Find works only because Name is the table's primary key.
-                                DataRow theDataRow = Scanners_Table.Rows.Find(syncDomas.sdn[i].name);
+                                DataRow theDataRow = Scanners_Table.Rows.Find(syncDomains.sdn[i].name);
                                 if (theDataRow == null)
                                 {
                                     DataRow newrow = Scanners_Table.NewRow();
-                                    newrow["Name"] = syncDomas.sdn[i].name;
+                                    newrow["Name"] = syncDomains.sdn[i].name;
 
                                     // Status 1 maps to AVAILABLE and 2 to BUSY. Any other value
                                     // adds the row with empty Status and StatusImage.
-                                    if (syncDomas.sdn[i].ConnectionStatus == 1)
+                                    if (syncDomains.sdn[i].ConnectionStatus == 1)
                                     {
-                                        if (!scannersLANStatus.Keys.Contains(syncDomas.sdn[i].name))
-                                            scannersLANStatus.Add(syncDomas.sdn[i].name, EvrariaLaserLANConnectionStatus.AVAILABLE);
+                                        if (!scannersLANStatus.Keys.Contains(syncDomains.sdn[i].name))
+                                            scannersLANStatus.Add(syncDomains.sdn[i].name, EvrariaLaserLANConnectionStatus.AVAILABLE);
                                         else
-                                            scannersLANStatus[syncDomas.sdn[i].name] = EvrariaLaserLANConnectionStatus.AVAILABLE;
+                                            scannersLANStatus[syncDomains.sdn[i].name] = EvrariaLaserLANConnectionStatus.AVAILABLE;
 
                                         newrow["Status"] = EvrariaLaserLANConnectionStatus.AVAILABLE.ToString().ToLower();
                                         newrow["StatusImage"] = imgAvail;
                                     }
-                                    else if (syncDomas.sdn[i].ConnectionStatus == 2)
+                                    else if (syncDomains.sdn[i].ConnectionStatus == 2)
                                     {
-                                        if (!scannersLANStatus.Keys.Contains(syncDomas.sdn[i].name))
-                                            scannersLANStatus.Add(syncDomas.sdn[i].name, EvrariaLaserLANConnectionStatus.BUSY);
+                                        if (!scannersLANStatus.Keys.Contains(syncDomains.sdn[i].name))
+                                            scannersLANStatus.Add(syncDomains.sdn[i].name, EvrariaLaserLANConnectionStatus.BUSY);
                                         else
-                                            scannersLANStatus[syncDomas.sdn[i].name] = EvrariaLaserLANConnectionStatus.BUSY;
+                                            scannersLANStatus[syncDomains.sdn[i].name] = EvrariaLaserLANConnectionStatus.BUSY;
 
                                         newrow["Status"] = EvrariaLaserLANConnectionStatus.BUSY.ToString().ToLower();
                                         newrow["StatusImage"] = imgBusy;
@@ -461,14 +461,14 @@ namespace BelneDex
                                 }
                                 else
                                 {
-                                    string connstat = syncDomas.sdn[i].ConnectionStatus == 1 ? EvrariaLaserLANConnectionStatus.AVAILABLE.ToString().ToLower() : EvrariaLaserLANConnectionStatus.BUSY.ToString().ToLower();
+                                    string connstat = syncDomains.sdn[i].ConnectionStatus == 1 ? EvrariaLaserLANConnectionStatus.AVAILABLE.ToString().ToLower() : EvrariaLaserLANConnectionStatus.BUSY.ToString().ToLower();
                                     // Check if status has changed
                                     if (theDataRow["Status"].ToString().ToLower() != connstat)
                                     {
                                         theDataRow["Status"] = connstat;
                                         if (connstat == EvrariaLaserLANConnectionStatus.AVAILABLE.ToString().ToLower())
                                         {
-                                            scannersLANStatus[syncDomas.sdn[i].name] = EvrariaLaserLANConnectionStatus.AVAILABLE;
+                                            scannersLANStatus[syncDomains.sdn[i].name] = EvrariaLaserLANConnectionStatus.AVAILABLE;
                                             theDataRow["StatusImage"] = imgAvail;
                                         }
                                         else if (connstat == EvrariaLaserLANConnectionStatus.BUSY.ToString().ToLower())
@@ -476,12 +476,12 @@ namespace BelneDex
                                             // A scanner this control locked is kept READY and
                                             // shown with the this-app image. Otherwise it is
                                             // recorded as BUSY, held by another application.
-                                            if (this.scannersLANStatus[syncDomas.sdn[i].name] == EvrariaLaserLANConnectionStatus.READY)
+                                            if (this.scannersLANStatus[syncDomains.sdn[i].name] == EvrariaLaserLANConnectionStatus.READY)
                                                 theDataRow["StatusImage"] = imgReadyToGo;// we are ready to use it
                                             else
                                             {
                                                 theDataRow["StatusImage"] = imgBusy;// someone is using it
-                                                this.scannersLANStatus[syncDomas.sdn[i].name] = EvrariaLaserLANConnectionStatus.BUSY;
+                                                this.scannersLANStatus[syncDomains.sdn[i].name] = EvrariaLaserLANConnectionStatus.BUSY;
                                             }
                                         }
                                         Scanners_Table.AcceptChanges();
@@ -497,7 +497,7 @@ namespace BelneDex
                             {
                                 foreach (DataRow dr in Scanners_Table.Rows)
                                 {
-                                    tmp = syncDomas.sdn.FirstOrDefault(p => p.name == dr["Name"].ToString()).name;
+                                    tmp = syncDomains.sdn.FirstOrDefault(p => p.name == dr["Name"].ToString()).name;
                                     // A listed row whose name is no longer returned turns
                                     // unavailable once. The status check avoids rewriting it on
                                     // every refresh.
