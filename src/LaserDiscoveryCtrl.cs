@@ -26,7 +26,7 @@ namespace BelneDex
         // instance components
         private IContainer components = null;
         private SplitContainer splitContainer1;
-        private Label label16;
+        private Label lblFilterByName;
         private DataGridView dgvScanners;
         private TextBox txtFilterByName;
 
@@ -88,7 +88,7 @@ namespace BelneDex
         {
             this.dgvScanners = new System.Windows.Forms.DataGridView();
             this.splitContainer1 = new System.Windows.Forms.SplitContainer();
-            this.label16 = new System.Windows.Forms.Label();
+            this.lblFilterByName = new System.Windows.Forms.Label();
             this.txtFilterByName = new System.Windows.Forms.TextBox();
             ((System.ComponentModel.ISupportInitialize)(this.dgvScanners)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.splitContainer1)).BeginInit();
@@ -128,21 +128,21 @@ namespace BelneDex
             // 
             // splitContainer1.Panel2
             // 
-            this.splitContainer1.Panel2.Controls.Add(this.label16);
+            this.splitContainer1.Panel2.Controls.Add(this.lblFilterByName);
             this.splitContainer1.Panel2.Controls.Add(this.txtFilterByName);
             this.splitContainer1.Size = new System.Drawing.Size(373, 194);
             this.splitContainer1.SplitterDistance = 146;
             this.splitContainer1.TabIndex = 1;
             // 
-            // label16
+            // lblFilterByName
             // 
-            this.label16.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-            this.label16.Location = new System.Drawing.Point(141, 14);
-            this.label16.Name = "label16";
-            this.label16.Size = new System.Drawing.Size(110, 23);
-            this.label16.TabIndex = 8;
-            this.label16.Text = "Filter by name:";
-            this.label16.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.lblFilterByName.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            this.lblFilterByName.Location = new System.Drawing.Point(141, 14);
+            this.lblFilterByName.Name = "lblFilterByName";
+            this.lblFilterByName.Size = new System.Drawing.Size(110, 23);
+            this.lblFilterByName.TabIndex = 8;
+            this.lblFilterByName.Text = "Filter by name:";
+            this.lblFilterByName.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
             // 
             // txtFilterByName
             // 
