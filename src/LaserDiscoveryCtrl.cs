@@ -615,11 +615,8 @@ namespace BelneDex
                 // the requested format. Any failure returns null.
                 if (_format.Equals(ImageFormat.Icon))
                 {
-                    Icon ico;
-
-                    this.GetEmbeddedResourcePath();
                     using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(this.GetEmbeddedResourcePath() + key))
-                    using (ico = new Icon(resource))
+                    using (Icon ico = new Icon(resource))
                     using (MemoryStream MS = new MemoryStream())
                     {
                         // Aqui convierto la imagen a formato de bytes y la guardo en el MemoryStream
@@ -629,9 +626,8 @@ namespace BelneDex
                 }
                 else
                 {
-                    Image img;
                     using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(this.GetEmbeddedResourcePath() + key))
-                    using (img = Image.FromStream(resource))
+                    using (Image img = Image.FromStream(resource))
                     using (MemoryStream MS = new MemoryStream())
                     {
                         // Aqui convierto la imagen a formato de bytes y la guardo en el MemoryStream
