@@ -320,8 +320,8 @@ namespace BelneDex
                         else
                             scannersLANStatus[this.ScannerNameSelected] = EvrariaLaserLANConnectionStatus.READY;
 
-                        ScanPackLib.SyncDomainInformation d = new ScanPackLib.SyncDomainInformation();
-                        scanpackRC = (SPK_RC)ScanPackLib.spk_get_sync_domain_info(handle, ref d);
+                        ScanPackLib.SyncDomainInformation scannerInfo = new ScanPackLib.SyncDomainInformation();
+                        scanpackRC = (SPK_RC)ScanPackLib.spk_get_sync_domain_info(handle, ref scannerInfo);
                         if (scanpackRC != SPK_RC.SPK_RC_SUCCESS)
                         {
                             OnScanPackError(new EvrariaScannerScanPackErrorEventArgs(this.ScannerNameSelected, (uint)scanpackRC));
@@ -331,7 +331,7 @@ namespace BelneDex
                             // The locked handle goes to subscribers with the sync domain
                             // information; these events are raised on the UI thread from the click
                             // handler.
-                            OnEvrariaScannerLocked(new EvrariaScannerLockedEventArgs(this.ScannerNameSelected, handle, d));
+                            OnEvrariaScannerLocked(new EvrariaScannerLockedEventArgs(this.ScannerNameSelected, handle, scannerInfo));
                         }
                     }
                     else
@@ -490,18 +490,16 @@ namespace BelneDex
                             }
 
                             // check if some where unplugged
-                            string tmp = string.Empty;
-
                             // With zero names returned, every row is marked unavailable.
                             if (actual_count > 0)
                             {
                                 foreach (DataRow dr in Scanners_Table.Rows)
                                 {
-                                    tmp = syncDomains.sdn.FirstOrDefault(p => p.name == dr["Name"].ToString()).name;
+                                    string returnedName = syncDomains.sdn.FirstOrDefault(p => p.name == dr["Name"].ToString()).name;
                                     // A listed row whose name is no longer returned turns
                                     // unavailable once. The status check avoids rewriting it on
                                     // every refresh.
-                                    if (string.IsNullOrEmpty(tmp))
+                                    if (string.IsNullOrEmpty(returnedName))
                                     {
                                         // check if the old status is not unavailable
                                         if (dr["Status"].ToString().ToLower() != EvrariaLaserLANConnectionStatus.UNAVAILABLE.ToString().ToLower())
