@@ -122,7 +122,7 @@ namespace BelneDex.Tests
                 }
                 catch (InvalidOperationException)
                 {
-                    // the host's form is disposed, and the control goes on polling
+                    // the host's form is disposed, and the registration's last callback comes after it
                 }
             }
         }
